@@ -779,7 +779,7 @@ namespace Workload
       AddLogFileInternal(fullPathName, true);
     }
 
-    public string GetWorkload(bool silent)
+    public virtual string GetWorkload(bool silent)
     {
       Log.Trace ("GetWorkload() called");
       // Clearing the flag makes each call sign in again instead of reusing an earlier session.
@@ -855,7 +855,7 @@ namespace Workload
        return GetFileInternal(source, destination);
     }
 
-    public string GetManifest(string productID, string version, string guid)
+    public virtual string GetManifest(string productID, string version, string guid)
     {
       if(!Authenticate())
       {
