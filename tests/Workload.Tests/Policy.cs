@@ -5,22 +5,29 @@ namespace Workload.Tests
 {
     /// <summary>
     /// Sets one value under Software\Citrix\Receiver of a hive for the length of a test, and removes
-    /// it again (with the key, where the test made the key).
+    /// it again (with the keys that the test made).
     /// </summary>
     sealed class Policy : IDisposable
     {
         const string KeyPath = @"Software\Citrix\Receiver";
         readonly RegistryKey m_Hive;
         readonly string m_Name;
-        readonly bool m_MadeKey;
+        readonly string m_MadeKey;
 
         public Policy(RegistryKey hive, string name, object value)
         {
             m_Hive = hive;
             m_Name = name;
-            using (RegistryKey existing = hive.OpenSubKey(KeyPath))
+            foreach (string path in new[] { @"Software\Citrix", KeyPath })
             {
-                m_MadeKey = existing == null;
+                using (RegistryKey existing = hive.OpenSubKey(path))
+                {
+                    if (existing == null)
+                    {
+                        m_MadeKey = path;
+                        break;
+                    }
+                }
             }
             using (RegistryKey key = hive.CreateSubKey(KeyPath))
             {
@@ -30,9 +37,9 @@ namespace Workload.Tests
 
         public void Dispose()
         {
-            if (m_MadeKey)
+            if (m_MadeKey != null)
             {
-                m_Hive.DeleteSubKeyTree(KeyPath, false);
+                m_Hive.DeleteSubKeyTree(m_MadeKey, false);
                 return;
             }
             using (RegistryKey key = m_Hive.OpenSubKey(KeyPath, true))
