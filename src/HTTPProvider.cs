@@ -163,7 +163,7 @@ namespace Workload
     private static String UserAgentString = "CitrixReceiver Windows/";
 
     /// <summary>
-    /// The User-Agent becomes "CitrixReceiver Windows/&lt;major&gt;.&lt;majorRevision&gt;
+    /// The User-Agent becomes "CitrixReceiver Windows/&lt;major&gt;.&lt;minor&gt;
     /// &lt;assembly&gt;/&lt;version&gt; (Release)". If building it fails, a shorter string is kept.
     /// </summary>
     static HTTPProvider()
@@ -174,7 +174,7 @@ namespace Workload
 
         Version v = o.Version;
 
-        UserAgentString += v.Major + "." + v.MajorRevision + " ";
+        UserAgentString += v.Major + "." + v.Minor + " ";
 
         if (System.Reflection.Assembly.GetEntryAssembly () != null) 
         {
@@ -478,8 +478,7 @@ namespace Workload
     //  prevents tokens only used in DS authentication from showing up in the log file 
     //  (in DumpRequest)
     string origToken = m_Credentials.User;        
-    // The token must stay hidden until it is restored on every path that ends without an
-    // exception, including the throw for a non-401 error.
+    // The token stays hidden until the sign-in is over, and is restored before every way out.
     m_Credentials.User = "";
     bool cvpn_ignore = false;
     AuthenticationFlags flags = AuthenticationFlags.NO_UI | AuthenticationFlags.ENABLE_INTERNAL_TRANSLATION;
@@ -534,6 +533,7 @@ namespace Workload
             if (response != null) 
             {
               requestContext.ReportHttpResponse ((uint) response.StatusCode, challenges);
+              response.Close ();
             }
             else
             {
@@ -594,6 +594,8 @@ namespace Workload
 
     Log.Trace ("AuthenticateWithDS eRet " + eRet);
 
+    m_Credentials.User = origToken;
+
     if (eRet == AuthErrorCodes.AuthFail)
     {
       // A failure is raised only for errors that do not start with "Error (401):"; a plain 401
@@ -603,7 +605,6 @@ namespace Workload
         // Setting this stops the Auth Manager path being tried again until SetCredentials is
         // called with the same user.
         m_InvalidUserTokenCopy = "AuthError";
-        m_Credentials.User = origToken;
         throw new WebException(String.Format("Auth Manager Error: {0}", error));
       }
     }
@@ -613,8 +614,6 @@ namespace Workload
       // Cancel is sent out as RequestCanceled so the caller can tell it from other failures.
       throw new WebException ("", WebExceptionStatus.RequestCanceled); //  Pass out - PreauthCheck detects
     }
-
-    m_Credentials.User = origToken;
 
     if (cvpn_ignore)
     {
@@ -921,7 +920,7 @@ namespace Workload
 
     /// <summary>
     /// On a 401, signs in again once and retries with the flag false. If the retry succeeds, the
-    /// original exception is still rethrown.
+    /// call returns; if it fails, its own exception is thrown.
     /// </summary>
     private void SetStatusInternal(Status stat, bool tryReAuthentication)
     {
@@ -948,6 +947,7 @@ namespace Workload
             }
           
             SetStatusInternal(stat, false); //  Don't loop forever
+            return;
           }
         }
         throw;
@@ -1000,7 +1000,7 @@ namespace Workload
 
     /// <summary>
     /// Same single-retry rule as SetStatusInternal: a 401 causes one new sign-in and one retry,
-    /// after which the original exception is rethrown.
+    /// whose success ends the call.
     /// </summary>
     private void AddLogFileInternal(string fullPathName, bool tryReAuthentication)
     {
@@ -1026,6 +1026,7 @@ namespace Workload
               throw we;
             }
             AddLogFileInternal (fullPathName, false); //  Don't loop forever
+            return;
           }
         }
         throw;
