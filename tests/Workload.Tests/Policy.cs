@@ -4,8 +4,8 @@ using Microsoft.Win32;
 namespace Workload.Tests
 {
     /// <summary>
-    /// Sets one value under Software\Citrix\Receiver of a hive for the length of a test, and removes
-    /// it again (with the keys that the test made).
+    /// Sets one value under the key that the library reads its policies from, in a hive, for the
+    /// length of a test, and removes it again (with the keys that the test made).
     /// </summary>
     sealed class Policy : IDisposable
     {
