@@ -825,6 +825,10 @@ namespace Workload
           // otherwise this generic error handling will swallow the auth manager probe.
           Log.Trace ("GetWorkload threw web exception {0}", e.Message);
           Log.DumpResponse (e.Response as HttpWebResponse);
+          if (e.Response == null)
+          {
+            throw;
+          }
           HttpStatusCode statuscode = ((HttpWebResponse)e.Response).StatusCode;
           String msg = String.Format ("GetWorkload failed with status [{0}].", 
                   statuscode.ToString ());
@@ -930,6 +934,10 @@ namespace Workload
       }
       catch(WebException we)
       {
+        if (we.Response == null)
+        {
+          throw;
+        }
         HttpStatusCode statuscode = ((HttpWebResponse)we.Response).StatusCode;
         String msg = String.Format ("SetStatusInternal failed with status [{0}].", 
                 statuscode.ToString());
@@ -1010,6 +1018,10 @@ namespace Workload
       }
       catch(WebException we)
       {
+        if (we.Response == null)
+        {
+          throw;
+        }
         HttpStatusCode statuscode = ((HttpWebResponse)we.Response).StatusCode;
         String msg = String.Format ("AddLogFile failed with status [{0}].", 
                 statuscode.ToString ());
@@ -1430,6 +1442,10 @@ namespace Workload
       }
       catch(WebException e)
       {
+        if (e.Response == null)
+        {
+          throw;
+        }
         HttpStatusCode statuscode = ((HttpWebResponse)e.Response).StatusCode;
         // If we ask for 250-500 and the file is 300 as of the below, explicitly test for that
         // This is due to it being easier than not to do it 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using Xunit;
 
@@ -16,6 +17,40 @@ namespace Workload.Tests
             using (UpdateServer server = new UpdateServer())
             {
                 Assert.Equal(UpdateServer.Packages, server.Provider(type).GetWorkload(true));
+            }
+        }
+
+        [Fact]
+        public void GetWorkloadPassesOnAReplyThatIsNotOK()
+        {
+            string url = "http://127.0.0.1:" + UpdateServer.FreePort() + "/";
+            using (HttpListener listener = new HttpListener())
+            {
+                // Signs any login in, and answers every other request with 204 No Content.
+                listener.Prefixes.Add(url);
+                listener.Start();
+                new Thread(() =>
+                {
+                    try
+                    {
+                        while (true)
+                        {
+                            HttpListenerContext context = listener.GetContext();
+                            context.Response.StatusCode = context.Request.Url.AbsolutePath == "/login" ? 200 : 204;
+                            context.Response.Close();
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        // the listener was closed
+                    }
+                }) { IsBackground = true }.Start();
+                IProvider provider = Provider.GetProvider("http");
+                provider.Url = url;
+                provider.SetCredentials("token", "DOMAIN", "machine", "windows", "en");
+
+                WebException e = Assert.Throws<WebException>(() => provider.GetWorkload(true));
+                Assert.Contains("NoContent", e.Message);
             }
         }
 
@@ -54,26 +89,35 @@ namespace Workload.Tests
         [Fact]
         public void SetStatusPostsTheInstallerEntries()
         {
+            IProvider provider;
             using (UpdateServer server = new UpdateServer())
             {
-                server.Provider("http").SetStatus(NewStatus());
+                provider = server.Provider("http");
+                provider.SetStatus(NewStatus());
 
                 string posted = File.ReadAllText(Path.Combine(server.Data, "status", "1.xml"));
                 Assert.Contains("<installer><installerId>" + UpdateServer.Guid + "</installerId><statusCode>installed</statusCode></installer>", posted);
             }
+
+            // Signed in, then no server answers: the failure comes out as it is.
+            Assert.Throws<WebException>(() => provider.SetStatus(NewStatus()));
         }
 
         [Fact]
         public void AddLogFileUploadsTheFile()
         {
+            IProvider provider;
+            string log = NewLog();
             using (UpdateServer server = new UpdateServer())
             {
-                string log = NewLog();
-                server.Provider("http").AddLogFile(log);
+                provider = server.Provider("http");
+                provider.AddLogFile(log);
 
                 Assert.Equal(File.ReadAllBytes(log), File.ReadAllBytes(Path.Combine(server.Data, "logs", Path.GetFileName(log))));
-                File.Delete(log);
             }
+
+            Assert.Throws<WebException>(() => provider.AddLogFile(log));
+            File.Delete(log);
         }
 
         [Fact]
@@ -116,6 +160,9 @@ namespace Workload.Tests
                 byte[] resumed = File.ReadAllBytes(file);
                 Assert.Equal(new byte[1000], resumed.Take(1000));
                 Assert.Equal(server.Installer.Skip(1000), resumed.Skip(1000));
+
+                Assert.Equal(WebExceptionStatus.ConnectFailure,
+                    Assert.Throws<WebException>(() => provider.GetInstaller(UpdateServer.Guid, "http://127.0.0.1:1/files/setup.msi", name)).Status);
                 File.Delete(file);
             }
         }

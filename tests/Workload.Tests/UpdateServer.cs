@@ -35,11 +35,18 @@ namespace Workload.Tests
             File.WriteAllBytes(Path.Combine(Data, "files", "setup.msi"), Installer);
             File.WriteAllText(Path.Combine(Data, "files", "notes.txt"), Notes);
 
+            m_Port = FreePort();
+            Restart();
+        }
+
+        /// <summary>A loopback port that no listener holds now.</summary>
+        public static int FreePort()
+        {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
-            m_Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            Restart();
+            return port;
         }
 
         public string Url
