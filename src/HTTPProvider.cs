@@ -444,9 +444,14 @@ namespace Workload
       if (GetCookieFromMS(url, ref challenges, out resp, out error, out webExceptionInfo))
       {
         authOk = true;  //  seemed to work...
+        resp.Close ();
       }
       else 
       {
+        if (resp != null)
+        {
+          resp.Close ();
+        }
         if (webExceptionInfo != null)
         {
           // Remembering the token lets the next Authenticate call try Auth Manager again with it.

@@ -30,7 +30,10 @@ namespace Workload.Tests
 
                 using (new Policy(Registry.LocalMachine, "MerchServerAddress", server.Url))
                 {
-                    Assert.True(server.Provider("http").Authenticate());
+                    IProvider provider = server.Provider("http");
+                    Assert.True(provider.Authenticate());
+                    // Each sign-in hands its connection back: later requests to the server still get one.
+                    Assert.Equal(UpdateServer.Packages, provider.GetWorkload(true));
 
                     IProvider unreachable = server.Provider("http");
                     unreachable.Url = "http://127.0.0.1:1/";
