@@ -1331,7 +1331,7 @@ namespace Workload
               {
                 //Split each key pair into key and value
                 int index = p.IndexOf ('=');
-                string key = p.Substring (0, index);
+                string key = p.Substring (0, index).Trim ();
                 string value = p.Substring (index + 1);
                 string domain = req.RequestUri.Host;
                 Log.Trace ("Add Cookie to container dom=" + domain + " name=" + key);
