@@ -401,8 +401,12 @@ namespace Workload
             try
             {
                 RegistryKey rcvrKey = Registry.CurrentUser.OpenSubKey(@"Software\Citrix\Receiver");
-                byte[] reg_stored_key = (byte[])rcvrKey.GetValue("CertRootKey", no_stored_key);
-                rcvrKey.Close();
+                byte[] reg_stored_key = no_stored_key;
+                if (null != rcvrKey)
+                {
+                    reg_stored_key = (byte[])rcvrKey.GetValue("CertRootKey", no_stored_key);
+                    rcvrKey.Close();
+                }
 
                 if (reg_stored_key.Equals(no_stored_key))
                 {
@@ -594,7 +598,7 @@ namespace Workload
                         }
 
                         String cserr = ChainErrorString(chain);
-                        if (connSite.CompareTo(serverCert.Subject) != 0)
+                        if (connSite.CompareTo(serverCert.GetNameInfo(X509NameType.SimpleName, false)) != 0)
                         {
                             cserr += Properties.Resources.CertNameMismatch;
                             if (!domainsMatch(connSite, serverCert.GetNameInfo(X509NameType.SimpleName, false)))

@@ -25,6 +25,7 @@ namespace Workload.Tests
         {
             string ident = SelfSigned.GetNameInfo(X509NameType.SimpleName, false) + ":" + SelfSigned.Subject + ":" +
                 SelfSigned.NotAfter.ToString("dd-MM-yy", CultureInfo.InvariantCulture) + ":" + SelfSigned.GetCertHashString();
+            Assert.True(Validate("https://updates.example.com/packages", SslPolicyErrors.None));
             using (new Policy(Registry.CurrentUser, "CertExcept", ident))
             {
                 Assert.True(Validate("https://updates.example.com/packages", SslPolicyErrors.None));
