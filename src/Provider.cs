@@ -105,10 +105,11 @@ namespace Workload
         static DialogResult ShowWarning(String Text, String Title, MessageBoxButtons Buttons, MessageBoxIcon Icon)
         {
             DialogResult ret;
-            WarningForm f = new WarningForm(Text, Title, Buttons, Icon);
-
-            f.ShowDialog();
-            ret = f.GetResult();
+            using (WarningForm f = new WarningForm(Text, Title, Buttons, Icon))
+            {
+                f.ShowDialog();
+                ret = f.GetResult();
+            }
 
             return ret;
         }
@@ -308,6 +309,7 @@ namespace Workload
                                                     }
                                                     ret = true;
                                                     storeRegKey.Close();
+                                                    partRegKey.Close();
                                                     break;
                                                 }
                                                 else
