@@ -376,7 +376,7 @@ namespace Workload
 
             req = ((HttpWebRequest)sender);
             site = (req.Address.ToString()).ToLower();
-            connSite = ((HttpWebRequest)sender).RequestUri.ToString();
+            connSite = req.RequestUri.ToString();
             connSite = connSite.Substring(8, connSite.IndexOf("/", 9) - 8);
             String chainString;
 
@@ -476,7 +476,7 @@ namespace Workload
             }
 
             if ((false == userok) &&
-                ((SslPolicyErrors)SslPolicyErrors.None == sslPolicyErrors) &&
+                (SslPolicyErrors.None == sslPolicyErrors) &&
                 !SiteIsOk)
             {
                 res = ShowWarning(String.Format(Properties.Resources.helpMsgCertWarning, connSite, (numcerts > 1) ? ("\n") : (""), chainString), Properties.Resources.CertBoxTitle, MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
@@ -517,7 +517,7 @@ namespace Workload
                     }
                 }
 
-                if ((SslPolicyErrors)SslPolicyErrors.None == sslPolicyErrors)
+                if (SslPolicyErrors.None == sslPolicyErrors)
                 {
                     /* The cert is good, whether we liked it or not. */
                     return true;
