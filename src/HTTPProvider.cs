@@ -655,7 +655,6 @@ namespace Workload
       System.IO.MemoryStream m = new System.IO.MemoryStream ();
       System.Xml.XmlTextWriter w = new System.Xml.XmlTextWriter (m, System.Text.Encoding.UTF8);
       s.Serialize (w, m_Credentials, new System.Xml.Serialization.XmlSerializerNamespaces (qn));
-      m = (System.IO.MemoryStream)w.BaseStream;
 
       HttpWebRequest q = PreparePost (new System.Uri (url), "text/plain, application/atom+xml", new System.Net.CookieCollection ());
 
@@ -691,7 +690,7 @@ namespace Workload
 
           System.IO.StreamReader reader = new StreamReader(resp.GetResponseStream (), System.Text.Encoding.UTF8);
           String errorContent = reader.ReadToEnd();
-          HttpStatusCode status = ((HttpWebResponse)we.Response).StatusCode;
+          HttpStatusCode status = resp.StatusCode;
           if (status == HttpStatusCode.Unauthorized)
           {
             error = "Error (401):" + errorContent;
@@ -816,8 +815,7 @@ namespace Workload
               String msg = String.Format ("GetWorkload failed with status [{0}].", 
                       statuscode.ToString());
               Log.Trace (msg);
-               throw new System.Net.WebException (String.Format ("GetWorkload failed with status [{0}].", 
-                        statuscode.ToString ()));
+               throw new System.Net.WebException (msg);
             }
             System.IO.StreamReader reader = new StreamReader (response.GetResponseStream(), System.Text.Encoding.UTF8);
             workloadds = reader.ReadToEnd();
@@ -844,7 +842,7 @@ namespace Workload
             // caller.
             m_Authenticated = false; //  Go around again
           }
-          throw;  //  Pass HTTP er  rors out for sussing
+          throw;  //  Pass HTTP errors out for sussing
         }
       }
       finally
@@ -980,7 +978,6 @@ namespace Workload
       System.IO.MemoryStream m = new System.IO.MemoryStream();
       System.Xml.XmlTextWriter w = new System.Xml.XmlTextWriter(m, System.Text.Encoding.UTF8);
       s.Serialize(w, stat, new System.Xml.Serialization.XmlSerializerNamespaces(qn));
-      m = (System.IO.MemoryStream)w.BaseStream;
 
       HttpWebRequest req = PreparePost(new System.Uri(url), "text/xml", c_Biscuits);
       StuffPostData(req, m.ToArray(), "text/xml");
@@ -993,8 +990,7 @@ namespace Workload
           String msg = String.Format ("SetStatus failed with status [{0}].", 
                                         statuscode);
           Log.Trace (msg);
-          throw new System.Net.WebException(String.Format("SetStatus failed with status [{0}].", 
-              statuscode));
+          throw new System.Net.WebException(msg);
         }
 
         System.IO.StreamReader reader = new StreamReader (response.GetResponseStream(), System.Text.Encoding.UTF8);
@@ -1108,16 +1104,15 @@ namespace Workload
           cur = (int)fi.Length;
           fs.Seek (cur, SeekOrigin.Begin);
         }
-        int chunkSize = c_ChunkSize;
         // The "already have it" check applies only to the first request of a resumed download,
         // where a 416 means the file was complete.
         bool checkForAlreadyGotIt = (cur > 0);
         // Each pass asks for c_ChunkSize bytes, for example 0-4194303, then 4194304-8388607, until
         // GetChunk reports no more.
-        while(GetChunk(file, cur, cur + chunkSize - 1, fs, checkForAlreadyGotIt, biscuits))
+        while(GetChunk(file, cur, cur + c_ChunkSize - 1, fs, checkForAlreadyGotIt, biscuits))
         {
           checkForAlreadyGotIt = false;
-          cur += chunkSize;
+          cur += c_ChunkSize;
         }
       }
     
@@ -1182,8 +1177,7 @@ namespace Workload
           String msg = String.Format ("GetContent failed with status [{0}].", 
                                       statuscode.ToString ());
           Log.Trace (msg);
-          throw new System.Net.WebException(String.Format("GetContent failed with status [{0}].", 
-                                            statuscode.ToString ()));
+          throw new System.Net.WebException(msg);
         }            
 
         System.IO.StreamReader reader = new StreamReader (response.GetResponseStream(), System.Text.Encoding.UTF8);
@@ -1210,8 +1204,7 @@ namespace Workload
           String msg = String.Format ("GetManifest failed with status [{0}].", 
                                       statuscode.ToString());
           Log.Trace (msg);
-          throw new System.Net.WebException(String.Format("GetManifest failed with status [{0}].", 
-                                           statuscode.ToString ()));
+          throw new System.Net.WebException(msg);
         }
 
         System.IO.StreamReader reader = new StreamReader (response.GetResponseStream(), System.Text.Encoding.UTF8);
@@ -1440,8 +1433,7 @@ namespace Workload
             String msg = String.Format ("GetInstaller failed with status [{0}].", 
                                  statuscode.ToString ());
             Log.Trace (msg);
-            throw new System.Net.WebException(String.Format("GetInstaller failed with status [{0}].", 
-                                               statuscode.ToString ()));
+            throw new System.Net.WebException(msg);
           }
         }
       }
