@@ -48,18 +48,18 @@ class Example
         ((IDisposable)provider).Dispose();
     }
 
-    static string Run(string job, Func<string> call)
+    static string Run(string label, Func<string> call)
     {
         try
         {
             string result = call();
-            Console.WriteLine(job + ": " + result);
+            Console.WriteLine(label + ": " + result);
             return result;
         }
         catch (Exception e)
         {
             failures++;
-            Console.WriteLine(job + ": error: " + e.Message);
+            Console.WriteLine(label + ": error: " + e.Message);
             return "";
         }
     }
